@@ -72,7 +72,7 @@ namespace ExcelWsSession
         /// <returns>The AUTH token with valid key strings</returns>
         private AuthToken GetAuthToken(string username, string password)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://ws.university.example/authentication/services/rest/v1/ws/session");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("WSSESSION_URL") ?? "https://ws.university.example/authentication/services/rest/v1/ws/session");
 
             request.Method = "POST";
             string data = string.Format("netId={0}&password={1}&timeout=1",
