@@ -1,7 +1,6 @@
-// Stand-in for the university's WsSession sign-in service, which can't be reached from here.
-// WsSession.exe PREFIX NETID:PASSWORD... answers a known netId and password with a fresh token
-// (personId, expireDate, apiKey, sharedSecret) as JSON and prints "NETID APIKEY SHAREDSECRET";
-// anything else gets an empty body, which the client reads as no token.
+// Stand-in for the university's WsSession sign-in service.
+// WsSession.exe PREFIX NETID:PASSWORD... gives a known pair a fresh token as JSON and prints
+// "NETID APIKEY SHAREDSECRET"; anything else gets an empty body.
 using System;
 using System.IO;
 using System.Linq;
@@ -26,7 +25,7 @@ namespace WsSession
             {
                 HttpListenerContext context = listener.GetContext();
                 var form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
-                int person = users.FindIndex(user => user.Length == 2 && user[0] == form["netId"] && user[1] == form["password"]);
+                int person = users.FindIndex(user => user[0] == form["netId"] && user[1] == form["password"]);
                 string body = "";
                 if (person >= 0)
                 {

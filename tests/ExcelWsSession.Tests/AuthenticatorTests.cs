@@ -8,7 +8,6 @@ using Xunit;
 
 namespace ExcelWsSession.Tests
 {
-    // Each test starts the WsSession stand-in on a free loopback port and points the Authenticator at it.
     public class AuthenticatorTests : IDisposable
     {
         const string Url = "https://ws.university.example/some/api";
