@@ -52,7 +52,7 @@ namespace ExcelWsSession
             string base64Hash = Convert.ToBase64String(hashMessage);
 
             //build the request
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url.Substring(url.IndexOf("http", StringComparison.OrdinalIgnoreCase)));
             request.Method = "GET";
 
             //return the header

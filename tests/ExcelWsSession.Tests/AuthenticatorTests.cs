@@ -37,12 +37,13 @@ namespace ExcelWsSession.Tests
         [Fact]
         public void AuthHeaderSignsUrlWithIssuedKeyAndAppendsActor()
         {
+            foreach (string url in new[] { Url, "GET " + Url })
             foreach (string actor in new[] { null, "bob" })
             {
-                string header = new Authenticator().AuthHeader("alice", "pw1", Url, actor);
+                string header = new Authenticator().AuthHeader("alice", "pw1", url, actor);
                 string[] issued = service.StandardOutput.ReadLine().Split(' ');
                 string timestamp = header.Split(',')[2];
-                byte[] hash = new HMACSHA512(Encoding.UTF8.GetBytes(issued[2])).ComputeHash(Encoding.UTF8.GetBytes(Url + timestamp));
+                byte[] hash = new HMACSHA512(Encoding.UTF8.GetBytes(issued[2])).ComputeHash(Encoding.UTF8.GetBytes(url + timestamp));
                 Assert.Equal("URL-Encoded-WsSession-Key " + issued[1] + "," + Convert.ToBase64String(hash) + "," + timestamp + (actor == null ? "" : "," + actor), header);
             }
         }
