@@ -85,7 +85,15 @@ namespace ExcelWsSession
             writer.Write(data);
             writer.Close();
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e) when (e.Status == WebExceptionStatus.ProtocolError)
+            {
+                return null;
+            }
 
             stream = response.GetResponseStream();
 

@@ -1,6 +1,6 @@
 // Stand-in for the university's WsSession sign-in service.
 // WsSession.exe PREFIX NETID:PASSWORD... gives a known pair a fresh token as JSON and prints
-// "NETID APIKEY SHAREDSECRET"; anything else gets an empty body.
+// "NETID APIKEY SHAREDSECRET"; a known netId with a wrong password gets 401, anything else an empty body.
 using System;
 using System.IO;
 using System.Linq;
@@ -39,6 +39,7 @@ namespace WsSession
                     });
                     Console.WriteLine(form["netId"] + " " + apiKey + " " + sharedSecret);
                 }
+                else if (users.Any(user => user[0] == form["netId"])) context.Response.StatusCode = 401;
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();

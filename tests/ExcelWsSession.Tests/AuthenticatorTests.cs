@@ -52,6 +52,7 @@ namespace ExcelWsSession.Tests
         public void AuthHeaderRefusesWrongPassword()
         {
             Assert.Equal("Invalid Username or Password", new Authenticator().AuthHeader("alice", "wrong", Url));
+            Assert.Equal("Invalid Username or Password", new Authenticator().AuthHeader("", "", Url));
         }
     }
 }
