@@ -43,10 +43,10 @@ namespace ExcelWsSession
             byte[] plainTextByte = Encoding.UTF8.GetBytes(plainText);
 
             //create the hasher
-            HMACSHA512 hmacSha256 = new HMACSHA512(keyByte);
+            HMACSHA512 hmacSha512 = new HMACSHA512(keyByte);
 
             //get the hmacsha512 bytes
-            byte[] hashMessage = hmacSha256.ComputeHash(plainTextByte);
+            byte[] hashMessage = hmacSha512.ComputeHash(plainTextByte);
 
             //get the base64 string from the hashmessage bytes
             string base64Hash = Convert.ToBase64String(hashMessage);
